@@ -34,13 +34,15 @@ internal static class Program
         object plugin = Activator.CreateInstance(pluginType);
         BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
 
+        MethodInfo update = pluginType.GetMethod("Update", flags);
+
         pluginType.GetMethod("Awake", flags).Invoke(plugin, null);
 
         // Five frames half a second apart, so that the plug-in scans more than once.
         for (int frame = 0; frame < 5; frame++)
         {
             Time.unscaledTime = frame * 0.5f;
-            pluginType.GetMethod("Update", flags).Invoke(plugin, null);
+            update.Invoke(plugin, null);
         }
 
         foreach (TMP_Text text in texts)
