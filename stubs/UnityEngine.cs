@@ -9,7 +9,7 @@ namespace UnityEngine
     public class Object
     {
         // Every object ever made, so that Resources can find them by type.
-        private static readonly List<Object> allObjects = new List<Object>();
+        internal static readonly List<Object> allObjects = new List<Object>();
 
         private static int lastInstanceId;
 
@@ -27,12 +27,6 @@ namespace UnityEngine
         {
             return instanceId;
         }
-
-        internal static T[] FindAll<T>()
-            where T : Object
-        {
-            return allObjects.OfType<T>().ToArray();
-        }
     }
 
     public class MonoBehaviour : Object
@@ -44,7 +38,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>()
             where T : Object
         {
-            return Object.FindAll<T>();
+            return Object.allObjects.OfType<T>().ToArray();
         }
     }
 
